@@ -1,5 +1,6 @@
 namespace M1 {
   using System.IO;
+  using System.IO.Hashing;
   using System.Security.Cryptography;
 
   /// <summary>
@@ -26,12 +27,21 @@ namespace M1 {
         hm.ComputeHash(fileStream);
       }
       string hash = "";
-      // Each byte prints as one or two hex digits with no padding, so byte values below 16 lose
-      // their leading zero.
+      // Each byte prints as two hex digits, so the hash is always 40 digits long.
       foreach (byte b in hm.Hash) {
-        hash += b.ToString("X");
+        hash += b.ToString("X2");
       }
       return hash;
+    }
+  }
+
+  public class CRC32Hasher : FileHasherBase {
+    public override string GenerateHash(string fileName) {
+      var crc = new Crc32();
+      using (FileStream fileStream = File.Open(fileName, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)) {
+        crc.Append(fileStream);
+      }
+      return crc.GetCurrentHashAsUInt32().ToString("X8");
     }
   }
 

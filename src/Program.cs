@@ -146,9 +146,12 @@ namespace M1
             {
                 if (p.Values.Count > 0)
                 {
-                    // An unknown algorithm name fails TryParse, and on failure the out parameter
-                    // is set to the enum default CRC32, not left at HMACSHA1.
-                    Enum.TryParse(p.Values[0], out _algorithm);
+                    // An unknown algorithm name fails TryParse, which sets the out parameter to
+                    // the enum default CRC32, so the default HMACSHA1 is put back.
+                    if (!Enum.TryParse(p.Values[0], out _algorithm))
+                    {
+                        _algorithm = MyHashAlgorithm.HMACSHA1;
+                    }
                 }
             }
 
@@ -184,7 +187,7 @@ namespace M1
                 {
                     // An -o path whose folder does not exist is dropped, and the default file is
                     // used instead.
-                    if (Directory.Exists(Path.GetDirectoryName(p.Values[0])))
+                    if (Directory.Exists(Path.GetDirectoryName(Path.GetFullPath(p.Values[0]))))
                     {
                         _outfile = p.Values[0];
                     }
