@@ -31,6 +31,7 @@ namespace M1 {
       foreach (byte b in hm.Hash) {
         hash += b.ToString("X2");
       }
+      hm.Dispose();
       return hash;
     }
   }

@@ -210,15 +210,15 @@ namespace M1
 
             using (var rk1 = hklm.OpenSubKey(@"Software\brariFen Gaming Systems\Metropolis Installer\", false))
             {
-                // If this key is missing, rk1 is null, and the exception ends the whole run.
-                foreach (var valueName in rk1.GetValueNames())
+                // If this key is missing, rk1 is null, and no folder is taken from it.
+                foreach (var valueName in rk1?.GetValueNames() ?? new string[0])
                 {
                     if (valueName.StartsWith("InstallPath", StringComparison.InvariantCultureIgnoreCase) 
                             && valueName != "InstallPathDB")
                     {
                         // Substring(11) removes the 11-character "InstallPath" prefix, e.g.
-                        // "InstallPathGame" becomes "Game". Add throws if the same suffix occurs
-                        // under both keys.
+                        // "InstallPathGame" becomes "Game". The second key's names carry its key
+                        // name, so the same suffix under both keys keeps both folders.
                         results.Add(valueName.Substring(11), rk1.GetValue(valueName).ToString());
                     }
                 }
@@ -227,11 +227,11 @@ namespace M1
 
             using (var rk2 = hklm.OpenSubKey(@"Software\brariFen Gaming Systems\Metro Shell Installer\", false))
             {
-                foreach (var valueName in rk2.GetValueNames())
+                foreach (var valueName in rk2?.GetValueNames() ?? new string[0])
                 {
                     if (valueName.StartsWith("InstallPath", StringComparison.InvariantCultureIgnoreCase))
                     {
-                    results.Add(valueName.Substring(11), rk2.GetValue(valueName).ToString());
+                    results.Add(@"Metro Shell Installer\" + valueName.Substring(11), rk2.GetValue(valueName).ToString());
                 }
             }
             }

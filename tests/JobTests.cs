@@ -164,9 +164,14 @@ namespace M1.Tests
                 Directory.CreateDirectory(Path.Combine(_dir, name));
                 File.WriteAllText(Path.Combine(_dir, name, name + ".exe"), name);
             }
+            // Either installer's key may be missing, and both may use the same name.
+            Install("shell", "Game", Path.Combine(_dir, "shell"));
+            Assert.Contains(",shell.exe,", Run());
+            Directory.Delete(_registry, true);
             Install("metropolis", "Game", Path.Combine(_dir, "game"));
+            Assert.Contains(",game.exe,", Run());
             Install("metropolis", "DB", Path.Combine(_dir, "db"));
-            Install("shell", "Shell", Path.Combine(_dir, "shell"));
+            Install("shell", "Game", Path.Combine(_dir, "shell"));
             Install("shell", "Old", Path.Combine(_dir, "gone"));
 
             string console = Run();
