@@ -241,23 +241,23 @@ namespace M1
 
         static void ProcessFolder(string folder)
         {
-            string[] att1;
+            string[] patterns;
             if (_overrideSearchPattern)
             {
                 // The -p value replaces the defaults entirely, e.g. "*.cfg|*.ini" gives two
                 // searches.
-                att1 = ph.ParameterCollection.GetParameter("p").Values[0].Split('|');
+                patterns = ph.ParameterCollection.GetParameter("p").Values[0].Split('|');
             }
             else
             {
-                att1 = _searchpatterns.Split('|');
+                patterns = _searchpatterns.Split('|');
             }
 
-            foreach (string att in att1)
+            foreach (string pattern in patterns)
             {
                 // Each pattern is searched separately, so a file matching two patterns gets two
                 // rows.
-                string[] files = Directory.GetFiles(folder, att);
+                string[] files = Directory.GetFiles(folder, pattern);
                 foreach (string file in files)
                 {
                     // Visual Studio hosting-process files and this tool itself are excluded.
